@@ -572,7 +572,7 @@ internal sealed class LibtorrentBackendStub : ITorrentBackend
         // rather than reaching into a disposed bridge; the pump task is not awaited.
         _nativePumpCts?.Cancel();
         _native.Dispose();
-        return Task.FromResult(new CommandResult(new JsonObject { ["ok"] = true }, StopHost: true));
+        return Task.FromResult(new CommandResult(new JsonObject { ["ok"] = true }, ShouldExit: true));
     }
 
     private async Task EmitStatesAsync()
