@@ -213,6 +213,13 @@ void pump(Session& s)
                 });
             }
         }
+        else if (auto* moveFailed = lt::alert_cast<lt::storage_moved_failed_alert>(alert))
+        {
+            if (Torrent* t = find(s, moveFailed->handle, id))
+            {
+                t->moveError = moveFailed->message();
+            }
+        }
         else if (auto* stats = lt::alert_cast<lt::session_stats_alert>(alert))
         {
             auto counters = stats->counters();
@@ -445,6 +452,51 @@ int stn_remove_torrent(void* session, const char* torrentId, int removeFiles)
         s.session.remove_torrent(t.handle, removeFiles == 1 ? lt::session::delete_files : lt::remove_flags_t{});
         s.torrents.erase(torrentId);
     });
+}
+
+int stn_set_installation_pause(void* session, int paused)
+{
+    auto& s = *static_cast<Session*>(session);
+    std::lock_guard<std::mutex> lock(s.mutex);
+    if (paused == 1)
+    {
+        s.session.pause();
+    }
+    else
+    {
+        s.session.resume();
+    }
+
+    return 1;
+}
+
+int stn_move_storage(void* session, const char* torrentId, const char* destination)
+{
+    return with_torrent(session, torrentId, [&](Session&, Torrent& t) {
+        t.moveError = nullptr;
+        t.handle.move_storage(destination);
+    });
+}
+
+int stn_recheck_torrent(void* session, const char* torrentId)
+{
+    return with_torrent(session, torrentId, [](Session&, Torrent& t) { t.handle.force_recheck(); });
+}
+
+char* stn_detach_game_link(void* session, const char* torrentId, int clearSourceCategory)
+{
+    char* result = nullptr;
+    with_torrent(session, torrentId, [&](Session& s, Torrent& t) {
+        t.meta["gameId"] = "";
+        t.meta["gameInstallPath"] = "";
+        if (clearSourceCategory == 1)
+        {
+            t.meta["sourceCategory"] = nullptr;
+        }
+
+        result = copy(get(s, torrentId, t).dump());
+    });
+    return result;
 }
 
 char* stn_get_session_info(void* session)
