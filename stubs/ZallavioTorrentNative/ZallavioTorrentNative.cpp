@@ -291,7 +291,12 @@ void* stn_create_session(const char* settingsJson)
 
 void stn_destroy_session(void* session)
 {
-    delete static_cast<Session*>(session);
+    auto* s = static_cast<Session*>(session);
+    {
+        // Lets a call that the other thread has in flight finish first.
+        std::lock_guard<std::mutex> lock(s->mutex);
+    }
+    delete s;
 }
 
 int stn_apply_settings(void* session, const char* settingsJson)
