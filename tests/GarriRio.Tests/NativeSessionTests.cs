@@ -25,6 +25,18 @@ public sealed class NativeSessionTests
     internal static Task<JsonObject> SeedingAsync(Worker worker, string id) =>
         worker.WaitForSnapshotAsync(id, item => item["status"]!.GetValue<string>() == "Seeding");
 
+    /// <summary>
+    /// Starts and inits a worker with the torrent added as "t1" and seeding.
+    /// </summary>
+    internal static async Task<Worker> StartSeedingAsync(TestTorrent torrent)
+    {
+        var worker = new Worker();
+        await worker.InitAsync();
+        await AddAsync(worker, torrent, "t1");
+        await SeedingAsync(worker, "t1");
+        return worker;
+    }
+
     internal static string Status(JsonObject response) => response["payload"]!["snapshot"]!["status"]!.GetValue<string>();
 
     internal static string Code(JsonObject response) => response["payload"]!["code"]!.GetValue<string>();
@@ -120,10 +132,7 @@ public sealed class NativeSessionTests
     public async Task PauseAndResume()
     {
         using var torrent = new TestTorrent();
-        using var worker = new Worker();
-        await worker.InitAsync();
-        await AddAsync(worker, torrent, "t1");
-        await SeedingAsync(worker, "t1");
+        using var worker = await StartSeedingAsync(torrent);
         Assert.Equal("Seeding Paused", Status(await worker.SendAsync("pause", new JsonObject { ["id"] = "t1" })));
         Assert.Equal("Seeding", Status(await worker.SendAsync("resume", new JsonObject { ["id"] = "t1" })));
 

@@ -9,10 +9,7 @@ public sealed class StorageAndGameLinkTests
     public async Task InstallationPauseStopsAndRestartsTheSession()
     {
         using var torrent = new TestTorrent();
-        using var worker = new Worker();
-        await worker.InitAsync();
-        await AddAsync(worker, torrent, "t1");
-        await SeedingAsync(worker, "t1");
+        using var worker = await StartSeedingAsync(torrent);
 
         await worker.SendAsync("installation-pause", new JsonObject { ["paused"] = true });
         var list = (await worker.SendAsync("list"))["payload"]!.AsObject();
@@ -26,10 +23,7 @@ public sealed class StorageAndGameLinkTests
     public async Task MoveStorageMovesTheFilesOrAnswersMoveFailed()
     {
         using var torrent = new TestTorrent();
-        using var worker = new Worker();
-        await worker.InitAsync();
-        await AddAsync(worker, torrent, "t1");
-        await SeedingAsync(worker, "t1");
+        using var worker = await StartSeedingAsync(torrent);
 
         var destination = Path.Combine(torrent.Root, "moved");
         var moved = await worker.SendAsync("move-storage", new JsonObject { ["id"] = "t1", ["destination"] = destination });
@@ -45,10 +39,7 @@ public sealed class StorageAndGameLinkTests
     public async Task RecheckShowsWhatIsOnDisk()
     {
         using var torrent = new TestTorrent();
-        using var worker = new Worker();
-        await worker.InitAsync();
-        await AddAsync(worker, torrent, "t1");
-        await SeedingAsync(worker, "t1");
+        using var worker = await StartSeedingAsync(torrent);
 
         using (var file = File.OpenWrite(torrent.DataFile))
         {
