@@ -82,9 +82,10 @@ bool to_pack(const json& config, lt::settings_pack& pack, std::string& error)
         return false;
     }
 
-    if (config.contains("appVersion") && config["appVersion"].is_string())
+    std::string const appVersion = text(config, "appVersion");
+    if (!appVersion.empty())
     {
-        pack.set_str(lt::settings_pack::user_agent, "GarriRio/" + config["appVersion"].get<std::string>());
+        pack.set_str(lt::settings_pack::user_agent, "GarriRio/" + appVersion);
     }
 
     for (auto& [key, setting] : config.items())
@@ -408,15 +409,9 @@ char* stn_add_torrent(void* session, const char* requestJson)
 
 char* stn_get_torrent(void* session, const char* torrentId)
 {
-    auto& s = *static_cast<Session*>(session);
-    std::lock_guard<std::mutex> lock(s.mutex);
-    Torrent* t = find(s, torrentId);
-    if (t == nullptr)
-    {
-        return fail<char*>(s, std::string("No torrent with id ") + torrentId, nullptr);
-    }
-
-    return copy(get(s, torrentId, *t).dump());
+    char* result = nullptr;
+    with_torrent(session, torrentId, [&](Session& s, Torrent& t) { result = copy(get(s, torrentId, t).dump()); });
+    return result;
 }
 
 char* stn_list_torrents(void* session)
