@@ -102,12 +102,22 @@ internal sealed class TorrentCoreHost
                 continue;
             }
 
-            // A missing id becomes 0, so replies to such commands all carry id 0.
-            var id = message["id"]?.GetValue<int?>() ?? 0;
-            var command = new TorrentCommand(
-                id,
-                message["command"]?.GetValue<string>() ?? string.Empty,
-                message["payload"]?.AsObject()!);
+            TorrentCommand command;
+            try
+            {
+                // A missing id becomes 0, so replies to such commands all carry id 0.
+                var id = message["id"]?.GetValue<int?>() ?? 0;
+                command = new TorrentCommand(
+                    id,
+                    message["command"]?.GetValue<string>() ?? string.Empty,
+                    message["payload"]?.AsObject()!);
+            }
+            catch (Exception exception)
+            {
+                // An id, command or payload of the wrong JSON type is reported like invalid JSON.
+                await EmitWorkerErrorAsync(exception.Message, "LIBTORRENT_CORE_INVALID_JSON");
+                continue;
+            }
 
             try
             {

@@ -8,9 +8,12 @@ public sealed class ProtocolTests
     public async Task BadLinesAreReportedAndShutdownExitsZero()
     {
         using var worker = new Worker();
-        await worker.SendLineAsync("not json");
-        var error = await worker.WaitForEventAsync("worker-error");
-        Assert.Equal("LIBTORRENT_CORE_INVALID_JSON", error["code"]!.GetValue<string>());
+        foreach (var line in new[] { "not json", """{"id":"x","command":"list"}""", """{"id":1,"command":"list","payload":[]}""" })
+        {
+            await worker.SendLineAsync(line);
+            var error = await worker.WaitForEventAsync("worker-error");
+            Assert.Equal("LIBTORRENT_CORE_INVALID_JSON", error["code"]!.GetValue<string>());
+        }
 
         var unknown = await worker.SendAsync("fly");
         Assert.False(unknown["ok"]!.GetValue<bool>());
