@@ -14,6 +14,11 @@ internal sealed class LibtorrentBackendStub : ITorrentBackend
     private readonly Dictionary<string, SessionState> _sessions = new(StringComparer.OrdinalIgnoreCase);
     private readonly LibtorrentNativeBridge _native = new();
     private readonly HashSet<string> _nativeDoneIds = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>
+    /// The pump and command replies both use _nativeDoneIds; a list and the done marks drawn from
+    /// it are handled under this lock so one never acts on the other's stale list.
+    /// </summary>
+    private readonly SemaphoreSlim _nativeDoneLock = new(1, 1);
     private string _appVersion = "0.0.0";
     private JsonObject _config = [];
 
@@ -287,7 +292,9 @@ internal sealed class LibtorrentBackendStub : ITorrentBackend
 
             // Forgets the done mark so a later torrent re-added under the same id can report
             // completion again.
+            await _nativeDoneLock.WaitAsync();
             _nativeDoneIds.Remove(nativeId);
+            _nativeDoneLock.Release();
 
             await EmitNativeStateEventsAsync();
             return new CommandResult(new JsonObject
@@ -332,7 +339,9 @@ internal sealed class LibtorrentBackendStub : ITorrentBackend
                 // Files are kept, and a failed native remove is ignored; the count still includes
                 // it.
                 _native.TryRemove(id, false, out _);
+                await _nativeDoneLock.WaitAsync();
                 _nativeDoneIds.Remove(id);
+                _nativeDoneLock.Release();
             }
 
             await EmitNativeStateEventsAsync();
@@ -670,45 +679,53 @@ internal sealed class LibtorrentBackendStub : ITorrentBackend
     /// </summary>
     private async Task EmitNativeStateEventsAsync()
     {
-        // A list failure throws here, so every command that emits states after a successful native
-        // change can still fail at this point.
-        var list = GetNativeListOrThrow();
-        var items = list["items"]?.AsArray() ?? [];
-        // The event gets a clone because the same items are read again below and the event
-        // receiver may hold on to its copy.
-        await _emitEvent("states", new JsonObject
+        await _nativeDoneLock.WaitAsync();
+        try
         {
-            ["items"] = items.DeepClone()
-        });
-
-        foreach (var item in items)
-        {
-            if (item is not JsonObject snapshot)
+            // A list failure throws here, so every command that emits states after a successful
+            // native change can still fail at this point.
+            var list = GetNativeListOrThrow();
+            var items = list["items"]?.AsArray() ?? [];
+            // The event gets a clone because the same items are read again below and the event
+            // receiver may hold on to its copy.
+            await _emitEvent("states", new JsonObject
             {
-                continue;
-            }
+                ["items"] = items.DeepClone()
+            });
 
-            var id = snapshot["id"]?.GetValue<string>() ?? string.Empty;
-            if (string.IsNullOrWhiteSpace(id))
+            foreach (var item in items)
             {
-                continue;
-            }
-
-            if (IsDoneSnapshot(snapshot))
-            {
-                // Add returns false for an id already marked done, which suppresses repeats on
-                // every later one-second tick.
-                if (_nativeDoneIds.Add(id) && snapshot.DeepClone() is JsonObject donePayload)
+                if (item is not JsonObject snapshot)
                 {
-                    await _emitEvent("torrent-done", donePayload);
+                    continue;
+                }
+
+                var id = snapshot["id"]?.GetValue<string>() ?? string.Empty;
+                if (string.IsNullOrWhiteSpace(id))
+                {
+                    continue;
+                }
+
+                if (IsDoneSnapshot(snapshot))
+                {
+                    // Add returns false for an id already marked done, which suppresses repeats on
+                    // every later one-second tick.
+                    if (_nativeDoneIds.Add(id) && snapshot.DeepClone() is JsonObject donePayload)
+                    {
+                        await _emitEvent("torrent-done", donePayload);
+                    }
+                }
+                else
+                {
+                    // Clearing the mark here lets a torrent that drops back from done (recheck,
+                    // new data) report completion again later.
+                    _nativeDoneIds.Remove(id);
                 }
             }
-            else
-            {
-                // Clearing the mark here lets a torrent that drops back from done (recheck, new
-                // data) report completion again later.
-                _nativeDoneIds.Remove(id);
-            }
+        }
+        finally
+        {
+            _nativeDoneLock.Release();
         }
     }
 
@@ -745,7 +762,10 @@ internal sealed class LibtorrentBackendStub : ITorrentBackend
             {
                 var torrentId = payload["id"]?.GetValue<string>() ?? string.Empty;
                 // A done event with no id is never deduplicated and is always forwarded.
-                if (!string.IsNullOrWhiteSpace(torrentId) && !_nativeDoneIds.Add(torrentId))
+                await _nativeDoneLock.WaitAsync();
+                var firstDone = string.IsNullOrWhiteSpace(torrentId) || _nativeDoneIds.Add(torrentId);
+                _nativeDoneLock.Release();
+                if (!firstDone)
                 {
                     continue;
                 }
