@@ -69,9 +69,9 @@ internal sealed class LibtorrentBackendStub : ITorrentBackend
         _config = payload?["config"]?.AsObject()?.DeepClone().AsObject() ?? [];
         _config["appVersion"] = _appVersion;
 
-        if (_native.HasSession)
+        if (_native.HasSession && !_native.TryApplySettings(_config, out var nativeSettingsError))
         {
-            _native.TryApplySettings(_config, out _);
+            throw new TorrentCoreException("LIBTORRENT_CORE_NATIVE_SETTINGS_FAILED", nativeSettingsError ?? "Native settings failed");
         }
 
         return Task.FromResult(new CommandResult(new JsonObject
@@ -336,9 +336,12 @@ internal sealed class LibtorrentBackendStub : ITorrentBackend
 
             foreach (var id in releasedIds)
             {
-                // Files are kept, and a failed native remove is ignored; the count still includes
-                // it.
-                _native.TryRemove(id, false, out _);
+                // Files are kept; a failed native remove fails the command, as in RemoveAsync.
+                if (!_native.TryRemove(id, false, out var nativeRemoveError))
+                {
+                    throw new TorrentCoreException("LIBTORRENT_CORE_NATIVE_REMOVE_FAILED", nativeRemoveError ?? "Native remove failed");
+                }
+
                 await _nativeDoneLock.WaitAsync();
                 _nativeDoneIds.Remove(id);
                 _nativeDoneLock.Release();
