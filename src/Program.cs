@@ -7,28 +7,7 @@ namespace GarriRio;
 /// <summary>
 /// One parsed input line: the reply is correlated to the request by Id.
 /// </summary>
-internal sealed record TorrentCommand
-{
-    public TorrentCommand(int Id, string Name, JsonObject Payload)
-    {
-        this.Id = Id;
-        this.Name = Name;
-        this.Payload = Payload;
-    }
-
-    public int Id { get; init; }
-
-    public string Name { get; init; }
-
-    public JsonObject Payload { get; init; }
-
-    public void Deconstruct(out int Id, out string Name, out JsonObject Payload)
-    {
-        Id = this.Id;
-        Name = this.Name;
-        Payload = this.Payload;
-    }
-}
+internal sealed record TorrentCommand(int Id, string Name, JsonObject Payload);
 
 internal sealed class Program
 {
