@@ -61,29 +61,17 @@ internal sealed class TorrentCoreHost
                 continue;
             }
 
-            JsonObject? message;
+            TorrentCommand command;
             try
             {
                 // A line that is valid JSON but not an object throws from AsObject and is reported
                 // as invalid JSON too.
-                message = JsonNode.Parse(line)?.AsObject();
-            }
-            catch (Exception exception)
-            {
-                // No reply is sent because no id could be read; the launcher gets a worker-error
-                // event instead.
-                await EmitWorkerErrorAsync(exception.Message, "LIBTORRENT_CORE_INVALID_JSON");
-                continue;
-            }
+                var message = JsonNode.Parse(line)?.AsObject();
+                if (message == null)
+                {
+                    continue;
+                }
 
-            if (message == null)
-            {
-                continue;
-            }
-
-            TorrentCommand command;
-            try
-            {
                 // A missing id becomes 0, so replies to such commands all carry id 0.
                 var id = message["id"]?.GetValue<int?>() ?? 0;
                 command = new TorrentCommand(
@@ -93,7 +81,8 @@ internal sealed class TorrentCoreHost
             }
             catch (Exception exception)
             {
-                // An id, command or payload of the wrong JSON type is reported like invalid JSON.
+                // No reply is sent because no id could be trusted; an id, command or payload of the
+                // wrong JSON type counts as invalid JSON, and the launcher gets a worker-error event.
                 await EmitWorkerErrorAsync(exception.Message, "LIBTORRENT_CORE_INVALID_JSON");
                 continue;
             }
